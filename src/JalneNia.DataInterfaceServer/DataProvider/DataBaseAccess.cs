@@ -552,11 +552,11 @@ namespace JalneNia.DataInterfaceServer.DataProvider
 
       if (zipCode != item.ZipCode && String.IsNullOrEmpty(stateString) && !String.IsNullOrEmpty(item.ZipCode))
       {
-        foreach (State state in _StateList)
+        foreach (State zipState in _StateList)
         {
-          if (item.ZipCode.ToUpper().Contains(state.Code.ToUpper()) || item.ZipCode.ToUpper().Contains(state.Description.ToUpper()))
+          if (item.ZipCode.ToUpper().Contains(zipState.Code.ToUpper()) || item.ZipCode.ToUpper().Contains(zipState.Description.ToUpper()))
           {
-            stateString = state.Code;
+            stateString = zipState.Code;
             break;
           }
         }
@@ -806,7 +806,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
       if (!ApiTools.ValidateAPIKey(apiKey))
         throw new System.AccessViolationException("Invalid API Key");
 
-      GetSystemTimeStamp(null);
+      GetSystemDate(null);
     }
     #endregion
 
