@@ -67,6 +67,7 @@ namespace Microsoft.Owin.Hosting
                 context.Request.Method = listenerContext.Request.HttpMethod;
                 context.Request.Uri = listenerContext.Request.Url;
                 context.Request.Body = listenerContext.Request.InputStream;
+                context.Request.IsLocal = listenerContext.Request.IsLocal;
                 foreach (string name in listenerContext.Request.Headers)
                     context.Request.Headers[name] = listenerContext.Request.Headers[name];
 

@@ -99,6 +99,7 @@ namespace Microsoft.Owin
         public HeaderDictionary Headers { get; } = new HeaderDictionary();
         public Stream Body { get; set; } = Stream.Null;
         public ClaimsPrincipal User { get; set; }
+        public bool IsLocal { get; set; }
     }
 
     public class OwinResponse

@@ -30,6 +30,7 @@ namespace Owin
             {
                 Content = new StreamContent(context.Request.Body),
             };
+            request.Properties["MS_IsLocal"] = new System.Lazy<bool>(() => context.Request.IsLocal);
             foreach (var header in context.Request.Headers)
             {
                 if (!request.Headers.TryAddWithoutValidation(header.Key, header.Value))
