@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-if ! command -v mono >/dev/null || ! command -v mariadb >/dev/null || ! command -v openssl >/dev/null || [ ! -d /usr/lib/mono/gac/System.Web.Mvc ]; then
+if ! dpkg -s mono-complete ca-certificates-mono mariadb-server openssl >/dev/null 2>&1; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-complete ca-certificates-mono mariadb-server openssl
 fi
