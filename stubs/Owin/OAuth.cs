@@ -158,8 +158,10 @@ namespace Microsoft.Owin.Security.OAuth
         private static string Sign(string payload)
         {
             using (var hmac = new HMACSHA256(m_Key))
-                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                return Base64Url(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload)));
         }
+
+        private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
         public static string Protect(AuthenticationTicket ticket)
         {
@@ -169,7 +171,7 @@ namespace Microsoft.Owin.Security.OAuth
                 ["claims"] = new JArray(ticket.Identity.Claims.Select(c => new JArray(c.Type, c.Value))),
                 ["expires"] = ticket.Properties.ExpiresUtc?.ToUnixTimeSeconds(),
             };
-            var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(data.ToString(Formatting.None))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var payload = Base64Url(Encoding.UTF8.GetBytes(data.ToString(Formatting.None)));
             return payload + "." + Sign(payload);
         }
 

@@ -275,8 +275,6 @@ namespace SLib.TDData.Core
         public static IDbDataParameter AddParameter(ITDCommand cmd, string name, DBType type, int size, ParameterDirection direction = ParameterDirection.Input)
         {
             var par = new TDDataParameter { ParameterName = name, DbType = ToDbType(type), Direction = direction, Size = size };
-            if (direction != ParameterDirection.Input && size == 0 && type == DBType.String)
-                par.Size = 4000;
             cmd.Parameters.Add(par);
             return par;
         }

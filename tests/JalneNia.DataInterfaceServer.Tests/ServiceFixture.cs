@@ -50,8 +50,9 @@ namespace JalneNia.DataInterfaceServer.Tests
             if (gzip)
             {
                 var data = new MemoryStream();
+                var bytes = Encoding.UTF8.GetBytes(json);
                 using (var zip = new GZipStream(data, CompressionMode.Compress))
-                    zip.Write(Encoding.UTF8.GetBytes(json), 0, Encoding.UTF8.GetByteCount(json));
+                    zip.Write(bytes, 0, bytes.Length);
                 content = new ByteArrayContent(data.ToArray());
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
                 content.Headers.ContentEncoding.Add("gzip");
