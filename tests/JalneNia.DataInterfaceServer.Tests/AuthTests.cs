@@ -57,6 +57,14 @@ namespace JalneNia.DataInterfaceServer.Tests
         }
 
         [Fact]
+        public void TokenEndpointHidesDatabaseErrors()
+        {
+            var response = Authenticate(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = new string('x', 60), ["password"] = m_Password, ["key"] = ApiTools.APIKey });
+            Assert.Equal("database_error", (string)ServiceFixture.Json(response)["error"]);
+            Assert.Equal("Database Exception", (string)ServiceFixture.Json(response)["error_description"]);
+        }
+
+        [Fact]
         public void AuthProxyForwardsToTheTokenEndpointOverHttps()
         {
             string Login(string password) => new JObject { ["grantType"] = "password", ["userName"] = "jdoe", ["password"] = password, ["key"] = ApiTools.APIKey }.ToString();

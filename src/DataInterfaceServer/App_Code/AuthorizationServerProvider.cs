@@ -85,7 +85,7 @@ namespace JalneNia.DataInterfaceServer.Authorization
             }
             catch (Exception ex)
             {
-                context.SetError("database_error", "Database Exception: " + ex.Message);
+                context.SetError("database_error", "Database Exception");
                 m_Log.DebugFormat("database_error:: Database Exception: {0}", ex.Message);
                 return;
             }

@@ -191,9 +191,9 @@ namespace JalneNia.DataInterfaceServer.DataProvider
 
       // Client Reference
       result.ClientReferenceNo = item.ReservationNumber;
-      result.FirstPassengerFirstName = item.PassengerDetails.FirstName;
-      result.FirstPassengerLastName = item.PassengerDetails.LastName;
-      result.BookingPaxEmail = item.PassengerDetails.EmailAddress;
+      result.FirstPassengerFirstName = item.PassengerDetails?.FirstName;
+      result.FirstPassengerLastName = item.PassengerDetails?.LastName;
+      result.BookingPaxEmail = item.PassengerDetails?.EmailAddress;
       result.ContactRequester = item.BookedBy;
       result.ContactRequesterPhone = item.BookedByPhone;
       result.NoOfBags = item.BagsCount;
@@ -233,6 +233,11 @@ namespace JalneNia.DataInterfaceServer.DataProvider
           var portList = _PortList.Where(x => x.Id == facilityList.First().RefPort && x.IsActive);
           port = portList.FirstOrDefault();
         }
+      }
+
+      if (result.StartPoint?.ETA == null)
+      {
+        throw new Exception("Trip has no pickup details");
       }
 
       if (port == null)
@@ -303,7 +308,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
 
     private long? GetGarrilinSuburbMapping_V1_0(string garrilinSuburb)
     {
-      return GetGarrilinMapping(GarrilinMappingType.Suburb, garrilinSuburb.ToUpper());
+      return GetGarrilinMapping(GarrilinMappingType.Suburb, garrilinSuburb?.ToUpper());
     }
 
     private string GetGarrilinAdminInstructions_V1_0(Trip_V1_0 item)
@@ -457,6 +462,8 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         result.BookingPointList.Add(
           GetGarrilinStopDetails_V1_0(lastLocalId--, item.DropoffDetails, result.AsDirected ? BookingPointTypeEnum.Stop : BookingPointTypeEnum.DropOff, result.AsDirected ? (int?)lastStop++ : null));
       }
+
+      result.BookingPointList.RemoveAll(x => x == null);
 
       // As Directed
       if (result.AsDirected)
@@ -1451,7 +1458,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
       catch (Exception ex)
       {
         DBManager.LogCommandError("GarrilinCancelBooking", ex, tdCommand, m_Log);
-        currentTransaction.Rollback();
+        if (tdTransaction == null) currentTransaction.Rollback();
         throw;
       }
       finally
@@ -1510,10 +1517,10 @@ namespace JalneNia.DataInterfaceServer.DataProvider
       }
       ITDCommand tdCommand = null;
       ITDTransaction currentTransaction = tdTransaction ?? BeginTransaction(false);
-      booking.Id = GarrilinFindExistingBooking(booking.ClientReferenceNo, true, booking.RefClient.Value, currentTransaction);
 
       try
       {
+        booking.Id = GarrilinFindExistingBooking(booking.ClientReferenceNo, true, booking.RefClient.Value, currentTransaction);
         tdCommand = CreateCommand("GarrilinReceiveReservation_IU", String.Empty, currentTransaction);
         AddParameter(tdCommand, "@P_Id", DBType.Int64).Value = booking.Id;
         AddParameter(tdCommand, "@P_ClientReferenceNo", DBType.String).Value = booking.ClientReferenceNo;
@@ -1729,7 +1736,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
       catch (Exception ex)
       {
         DBManager.LogCommandError("GarrilinFindExistingBookingForAccount", ex, tdCommand, m_Log);
-        currentTransaction.Rollback();
+        if (tdTransaction == null) currentTransaction.Rollback();
         throw;
       }
       finally

@@ -41,10 +41,11 @@ namespace JalneNia.DataInterfaceServer
                 saltBytes = new byte[salt_size];
 
                 // Initialize a random number generator.
-                var rngCsp = new RNGCryptoServiceProvider();
-
-                // Fill the salt with cryptographically strong byte values.
-                rngCsp.GetNonZeroBytes(saltBytes);
+                using (var rngCsp = new RNGCryptoServiceProvider())
+                {
+                    // Fill the salt with cryptographically strong byte values.
+                    rngCsp.GetNonZeroBytes(saltBytes);
+                }
             }
 
             plainTextWithSaltBytes = new byte[plainTextBytes.Length + saltBytes.Length];
@@ -74,7 +75,9 @@ namespace JalneNia.DataInterfaceServer
                     break;
             }
             // Compute hash value of our plain text with appended salt.
-            byte[] hash = hashAlgo.ComputeHash(plainTextWithSaltBytes);
+            byte[] hash;
+            using (hashAlgo)
+                hash = hashAlgo.ComputeHash(plainTextWithSaltBytes);
 
             if (keepSalt)
             {
@@ -127,7 +130,9 @@ namespace JalneNia.DataInterfaceServer
                     break;
             }
             // Compute hash value of our plain text.
-            byte[] hash = hashAlgo.ComputeHash(plainTextBytes);
+            byte[] hash;
+            using (hashAlgo)
+                hash = hashAlgo.ComputeHash(plainTextBytes);
             // Convert result into a base64-encoded string.
             return Convert.ToBase64String(hash);
         }

@@ -22,6 +22,7 @@ namespace JalneNia.DataInterfaceServer
         public int AccessTokenExpireSeconds {get;set;}
         public string GarrilinApplicationID { get; set; }
         public string GarrilinAPIKey { get; set; }
+        public string APIKeySecret { get; set; }
         public string UKIdentifier { get; set; }
         public string UserEmailList { get; set; }
         public string ErrorEmailList { get; set; }
@@ -55,6 +56,7 @@ namespace JalneNia.DataInterfaceServer
             AccessTokenExpireSeconds = ReadValue("AccessTokenExpireSeconds", 7200);
             GarrilinApplicationID = ReadValue("GarrilinApplicationID", string.Empty);
             GarrilinAPIKey = ReadValue("GarrilinAPIKey", string.Empty);
+            APIKeySecret = ReadValue("APIKeySecret", ApiTools.PROJECT_NAME + ":" + ApiVersion);
             UKIdentifier = ReadValue("UKIdentifier", string.Empty);
             UserEmailList = ReadValue("UserEmailList", string.Empty);
             ErrorEmailList = ReadValue("ErrorEmailList", string.Empty);

@@ -59,7 +59,7 @@ namespace JalneNia.DataInterfaceServer.Controllers
                                 catch (Exception exSerialize)
                                 {
                                     m_Log.Warn(string.Format("Could not deserialize authentication error: {0}", error), exSerialize);
-                                    return Unauthorized(error);
+                                    return Unauthorized(error.Replace("\r", " ").Replace("\n", " "));
                                 }
                             }
                         }
@@ -69,7 +69,8 @@ namespace JalneNia.DataInterfaceServer.Controllers
             }
             catch (Exception e)
             {
-                return Unauthorized(e.Message);
+                m_Log.Error("Could not get an authentication token", e);
+                return InternalError("Could not get an authentication token", e);
             }
         }
 

@@ -135,7 +135,7 @@ namespace JalneNia.DataInterfaceServer.Controllers
         protected HttpResponseMessage InternalError(string error,  Exception ex)
         {
             var response = Request.CreateResponse(HttpStatusCode.InternalServerError);
-            response.ReasonPhrase = ex.Message;
+            response.ReasonPhrase = error ?? ex.Message;
             return response;
         }
 

@@ -115,8 +115,8 @@ namespace JalneNia.DataInterfaceServer
 
             try
             {
-                using (MemoryStream stream = new MemoryStream(data))
-                    return new Bitmap(stream);
+                // The bitmap reads its stream while it lives, so the stream stays open with it.
+                return new Bitmap(new MemoryStream(data));
             }
             catch
             {
@@ -148,8 +148,8 @@ namespace JalneNia.DataInterfaceServer
                     string buildFile = assembly.ManifestModule.FullyQualifiedName;
                     string buildDate = string.IsNullOrEmpty(buildFile) ? "No Data" : new FileInfo(buildFile).LastWriteTime.ToString("dd MMM yyyy. HH:mm");
 
-                    m_Version = version;
                     m_BuildDate = buildDate;
+                    m_Version = version;
                 }
 
                 return m_Version;
@@ -178,7 +178,7 @@ namespace JalneNia.DataInterfaceServer
             get
             {
                 if (string.IsNullOrEmpty(m_Key))
-                    m_Key = PROJECT_NAME + ":" + Settings.ApiVersion;
+                    m_Key = Settings.Instance.APIKeySecret;
 
                 return m_Key;
             }
@@ -480,7 +480,7 @@ namespace JalneNia.DataInterfaceServer
                 object propValue = property.GetValue(obj, null);
                 if (property.PropertyType.Assembly == objType.Assembly && !property.PropertyType.IsEnum)
                 {
-                    result += indentString + property.Name + Environment.NewLine + ":" + PrintProperties(propValue, indent + 2);
+                    result += indentString + property.Name + ":" + Environment.NewLine + PrintProperties(propValue, indent + 2);
                 }
                 else
                 {
