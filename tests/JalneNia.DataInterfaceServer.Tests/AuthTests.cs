@@ -60,8 +60,9 @@ namespace JalneNia.DataInterfaceServer.Tests
         public void TokenEndpointHidesDatabaseErrors()
         {
             var response = Authenticate(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = new string('x', 60), ["password"] = m_Password, ["key"] = ApiTools.APIKey });
-            Assert.Equal("database_error", (string)ServiceFixture.Json(response)["error"]);
-            Assert.Equal("Database Exception", (string)ServiceFixture.Json(response)["error_description"]);
+            var json = ServiceFixture.Json(response);
+            Assert.Equal("database_error", (string)json["error"]);
+            Assert.Equal("Database Exception", (string)json["error_description"]);
         }
 
         [Fact]
