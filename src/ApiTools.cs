@@ -273,7 +273,7 @@ namespace JalneNia.DataInterfaceServer
 
             using (MemoryStream outStream = new MemoryStream())
             {
-                using (MemoryStream inSream = new MemoryStream(binData))
+                using (MemoryStream inStream = new MemoryStream(binData))
                 {
                     try
                     {
@@ -281,7 +281,7 @@ namespace JalneNia.DataInterfaceServer
                         {
                             int count;
                             var buffer = new byte[2048];
-                            while ((count = inSream.Read(buffer, 0, buffer.Length)) > 0)
+                            while ((count = inStream.Read(buffer, 0, buffer.Length)) > 0)
                                 zipStream.Write(buffer, 0, count);
                         }
 
@@ -373,10 +373,10 @@ namespace JalneNia.DataInterfaceServer
             return message;
         }
 
-        public static HttpResponseMessage BuildResponse(HttpStatusCode code, int garrilinReponseCode, string messageFormat, params object[] args)
+        public static HttpResponseMessage BuildResponse(HttpStatusCode code, int garrilinResponseCode, string messageFormat, params object[] args)
         {
             GarrilinReceiveResponseModel garrilinReceiveResponseModel = new GarrilinReceiveResponseModel();
-            garrilinReceiveResponseModel.ResponseCode = garrilinReponseCode.ToString();
+            garrilinReceiveResponseModel.ResponseCode = garrilinResponseCode.ToString();
             garrilinReceiveResponseModel.Message = string.Format(messageFormat, args);
             return BuildResponse(code, garrilinReceiveResponseModel);
         }

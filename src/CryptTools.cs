@@ -36,9 +36,9 @@ namespace JalneNia.DataInterfaceServer
                 if (!keepSalt)
                     throw new ArgumentException("We must keep randomly generated salt with the result hash otherwise we never can check this hash.");
                 var random = new Random();
-                int salt_size = random.Next(4, 8);
+                int saltSize = random.Next(4, 8);
                 // Allocate a byte array, which will hold the salt.
-                saltBytes = new byte[salt_size];
+                saltBytes = new byte[saltSize];
 
                 // Initialize a random number generator.
                 using (var rngCsp = new RNGCryptoServiceProvider())

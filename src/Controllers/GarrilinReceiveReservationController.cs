@@ -29,8 +29,8 @@ namespace JalneNia.DataInterfaceServer.Controllers
                 modelType = "trip";
                 try
                 {
-                    var obj_trip = (GarrilinReceiveReservationModel_V1_0)garrilinReceiveData;
-                    ref1 = obj_trip.Trip.ReservationNumber;
+                    var reservation = (GarrilinReceiveReservationModel_V1_0)garrilinReceiveData;
+                    ref1 = reservation.Trip.ReservationNumber;
                 }
                 catch
                 {
@@ -41,8 +41,8 @@ namespace JalneNia.DataInterfaceServer.Controllers
                 modelType = "cancellation";
                 try
                 {
-                    var obj_cancellation = (GarrilinReceiveCancellationModel_V1_0)garrilinReceiveData;
-                    ref1 = obj_cancellation.CancelledTrip.ReservationNumber;
+                    var cancellation = (GarrilinReceiveCancellationModel_V1_0)garrilinReceiveData;
+                    ref1 = cancellation.CancelledTrip.ReservationNumber;
                 }
                 catch
                 {
@@ -58,7 +58,7 @@ namespace JalneNia.DataInterfaceServer.Controllers
             {
                 sendPayload = garrilinReceiveData == null ? "null" : JsonConvert.SerializeObject(garrilinReceiveData, Newtonsoft.Json.Formatting.Indented);
             }
-            catch (Exception ex_seralize)
+            catch (Exception exSerialize)
             {
                 try
                 {
@@ -77,7 +77,7 @@ namespace JalneNia.DataInterfaceServer.Controllers
                 }
                 catch (Exception)
                 {
-                    sendPayload = $"Unable to serialize IGarrilinReceiveDataModel json for {modelType} [{ref1}]: {ex_seralize.Message}";
+                    sendPayload = $"Unable to serialize IGarrilinReceiveDataModel json for {modelType} [{ref1}]: {exSerialize.Message}";
                     badSerialize = true;
                 }
             }
