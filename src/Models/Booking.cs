@@ -18,7 +18,7 @@ namespace JalneNia.DataInterfaceServer.Models
         {
             get
             {
-                return BookingPointList.FirstOrDefault(bp => bp.RefBookingPointType.GetValueOrDefault() == 1L);
+                return BookingPointList.FirstOrDefault(bp => bp.RefBookingPointType.GetValueOrDefault() == (int)BookingPointTypeEnum.Pickup);
             }
         }
 
@@ -26,7 +26,7 @@ namespace JalneNia.DataInterfaceServer.Models
         {
             get
             {
-                return BookingPointList.FirstOrDefault(bp => bp.RefBookingPointType.GetValueOrDefault() == 2L);
+                return BookingPointList.FirstOrDefault(bp => bp.RefBookingPointType.GetValueOrDefault() == (int)BookingPointTypeEnum.DropOff);
             }
         }
 
