@@ -1080,7 +1080,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<Parameters> result = new List<Parameters>();
         ExecuteTDCommand(CreateCommand("ParametersFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
           result = DbGetList<Parameters>(cmd);
         });
 
@@ -1104,7 +1104,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<Mapping> result = new List<Mapping>();
         ExecuteTDCommand(CreateCommand("MappingFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
           result = DbGetList<Mapping>(cmd);
         });
 
@@ -1127,7 +1127,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<VehicleType> result = new List<VehicleType>();
         ExecuteTDCommand(CreateCommand("VehicleTypeFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
           result = DbGetList<VehicleType>(cmd);
         });
 
@@ -1150,7 +1150,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<BookingStatus> result = new List<BookingStatus>();
         ExecuteTDCommand(CreateCommand("BookingStatusFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
           result = DbGetList<BookingStatus>(cmd);
         });
 
@@ -1173,9 +1173,9 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<Suburb> result = new List<Suburb>();
         ExecuteTDCommand(CreateCommand("Suburb_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
-          AddParameterWithValue(cmd, "P_RefState", (object)null);
-          AddParameterWithValue(cmd, "P_UpdatedOn", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
+          AddParameterWithValue(cmd, "P_RefState", null);
+          AddParameterWithValue(cmd, "P_UpdatedOn", null);
           result = DbGetList<Suburb>(cmd);
         });
 
@@ -1205,7 +1205,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<State> result = new List<State>();
         ExecuteTDCommand(CreateCommand("StateFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
           result = DbGetList<State>(cmd);
         });
 
@@ -1228,8 +1228,8 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<Facility> result = new List<Facility>();
         ExecuteTDCommand(CreateCommand("FacilityFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
-          AddParameterWithValue(cmd, "P_UpdatedOn", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
+          AddParameterWithValue(cmd, "P_UpdatedOn", null);
           result = DbGetList<Facility>(cmd);
         });
 
@@ -1252,8 +1252,8 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<Flight> result = new List<Flight>();
         ExecuteTDCommand(CreateCommand("FlightFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
-          AddParameterWithValue(cmd, "P_UpdatedOn", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
+          AddParameterWithValue(cmd, "P_UpdatedOn", null);
           result = DbGetList<Flight>(cmd);
         });
 
@@ -1276,7 +1276,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<Port> result = new List<Port>();
         ExecuteTDCommand(CreateCommand("PortFull_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
           result = DbGetList<Port>(cmd);
         });
 
@@ -1299,9 +1299,9 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         List<Supplier> tempSupplierList = new List<Supplier>();
         ExecuteTDCommand(CreateCommand("Supplier_S", String.Empty, currentTransaction), delegate (ITDCommand cmd)
         {
-          AddParameterWithValue(cmd, "P_Id", (object)null);
-          AddParameterWithValue(cmd, "P_PortId", (object)null);
-          AddParameterWithValue(cmd, "P_UpdatedOn", (object)null);
+          AddParameterWithValue(cmd, "P_Id", null);
+          AddParameterWithValue(cmd, "P_PortId", null);
+          AddParameterWithValue(cmd, "P_UpdatedOn", null);
           tempSupplierList = DbGetList<Supplier>(cmd);
         });
 
@@ -1558,8 +1558,7 @@ namespace JalneNia.DataInterfaceServer.DataProvider
         booking.Id = newId;
         booking.IsModified = isUpdate;
 
-        object[] args = { booking.ClientReferenceNo, newId, bookingNumber, isUpdate };
-        m_Log.DebugFormat("==== Import ReservationNumber={0} Id={1} BookingNumber={2} IsUpdate={3}", args);
+        m_Log.DebugFormat("==== Import ReservationNumber={0} Id={1} BookingNumber={2} IsUpdate={3}", booking.ClientReferenceNo, newId, bookingNumber, isUpdate);
 
         GarrilinReceiveResponseModel response = new GarrilinReceiveResponseModel
         {
